@@ -103,7 +103,7 @@ namespace DeviceDriverLib
 		public static void NormalizeData(double[] rawFluorData, CalculationLib.E_PointType pointType, CalculationLib.ChannelContext channelContext,
 			NormalizeDataParams parameters)
 		{
-			NormalizeData(rawFluorData, false, rawFluorData.Length, pointType, channelContext, parameters);
+			NormalizeData(rawFluorData, false, rawFluorData == null ? 0 : rawFluorData.Length, pointType, channelContext, parameters);
 		}
 
 		public static void NormalizeData(double[] rawFluorData, bool isUnreliableRawValues, int cyclesCountNeeded, CalculationLib.E_PointType pointType, 
