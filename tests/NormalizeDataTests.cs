@@ -13,10 +13,10 @@ namespace DeviceDriverLib.Tests
 		private const double Mid = 22, Width = 2;
 
 		// Baseline 500 with a small drift, a sigmoid of height 2000 and a little fixed noise.
-		private static double[] Curve(double height = 2000, int cycles = 40)
+		private static double[] Curve(double height = 2000, double mid = Mid)
 		{
 			var random = new Random(7);
-			return Enumerable.Range(1, cycles).Select(x => 500 + 0.5 * x + height / (1 + Math.Exp(-(x - Mid) / Width)) + random.NextDouble() * 4 - 2).ToArray();
+			return Enumerable.Range(1, 40).Select(x => 500 + 0.5 * x + height / (1 + Math.Exp(-(x - mid) / Width)) + random.NextDouble() * 4 - 2).ToArray();
 		}
 
 		private static NormalizeDataParams Params(DeviceType deviceType = DeviceType.Plate)
@@ -87,13 +87,27 @@ namespace DeviceDriverLib.Tests
 		}
 
 		[Fact]
-		public void FlatCurveIsGradedThreeAndCleared()
+		public void NoAmplificationIsGradedThreeAndCleared()
 		{
 			ChannelContext context = Normalize(Curve(0), Params());
 
 			Assert.Equal(3, context.Values[ResultNames.Estimation]);
 			Assert.Equal(double.NaN, context.Values[ResultNames.Ct]);
 			Assert.All((double[])context.Values[ResultNames.FluorescenceValues], o => Assert.Equal(0, o));
+
+			// A sigmoid whose midpoint lies before the first cycle.
+			Assert.Equal(3, Normalize(Curve(2000, -1), Params()).Values[ResultNames.Estimation]);
+		}
+
+		[Fact]
+		public void CuttedPointsAreLeftOutOfTheFit()
+		{
+			double[] raw = Curve();
+			raw[0] = raw[1] = 5000;
+			NormalizeDataParams parameters = Params();
+			parameters.ProcessingParams.CuttedPointsCount = 2;
+
+			Assert.Equal(0, Normalize(raw, parameters).Values[ResultNames.Estimation]);
 		}
 
 		[Fact]
