@@ -18,15 +18,15 @@ namespace DeviceDriverLib
 
 		private static XmlSerializer GetSerializer(Type t)
 		{
-			if (!SerializerCache.ContainsKey(t.FullName))
+			lock (SerializerSync)
 			{
-				lock (SerializerSync)
+				if (!SerializerCache.ContainsKey(t.FullName))
 				{
 					SerializerCache.Add(t.FullName, new XmlSerializer(t));
 				}
-			}
 
-			return SerializerCache[t.FullName];
+				return SerializerCache[t.FullName];
+			}
 		}
 
 		public LMProcessor.ProcessingParams ProcessingParams { get; set; }

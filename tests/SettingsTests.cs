@@ -9,6 +9,10 @@ namespace DeviceDriverLib.Tests
 		{
 		}
 
+		public class RaceSettings : CalculationSettings
+		{
+		}
+
 		[Fact]
 		public void SettingsComeBackFromXmlAndOtherTextGivesNull()
 		{
@@ -35,6 +39,20 @@ namespace DeviceDriverLib.Tests
 			Assert.Equal(250, read.ProcessingParams.AccuracyParams.MaxIterations);
 
 			Assert.Null(CalculationSettings.CreateFromString<DriverSettings>("Delta=0.25"));
+		}
+
+		[Fact]
+		public void TwoThreadsReadingANewSettingsTypeAtOnceBothGetIt()
+		{
+			string xml = "<RaceSettings><ThreasholdNtc>3</ThreasholdNtc></RaceSettings>";
+			var start = new System.Threading.Barrier(2);
+			var reads = new System.Threading.Tasks.Task<RaceSettings>[2];
+			for (int i = 0; i < reads.Length; i++)
+			{
+				reads[i] = System.Threading.Tasks.Task.Factory.StartNew(() => { start.SignalAndWait(); return CalculationSettings.CreateFromString<RaceSettings>(xml); }, System.Threading.Tasks.TaskCreationOptions.LongRunning);
+			}
+
+			Assert.All(reads, r => Assert.Equal(3, r.Result.ThreasholdNtc));
 		}
 	}
 }
