@@ -159,7 +159,6 @@ namespace DeviceDriverLib
 
 				double Ct = lmResult.CalculationResult.Ct;
 
-				bool isWarningShowed = false;
 				if (lmResult.CtCorrectionResult != null)
 				{
 					// The corrected threshold cycle is used when the plain one falls outside
@@ -168,7 +167,6 @@ namespace DeviceDriverLib
 						(lmResult.CtCorrectionResult.Ct >= pointFrom && lmResult.CtCorrectionResult.Ct <= pointTo))
 					{
 						Ct = lmResult.CtCorrectionResult.Ct;
-						isWarningShowed = true;
 					}
 
 					// When correction data is not in use, a corrected fit whose R is below
@@ -177,7 +175,6 @@ namespace DeviceDriverLib
 						if (lmResult.CtCorrectionResult.R < parameters.ProcessingParams.RCorrBorderValue)
 						{
 							Ct = lmResult.CalculationResult.Ct;
-							isWarningShowed = true;
 						}
 				}
 
