@@ -478,7 +478,6 @@ namespace DeviceDriverLib
 					continue;
 
 				var rawValue = rawValues[point.Position];
-				var normalizedValue = (double[])point.PointResults.Channels[channelName].Values[ResultNames.FluorescenceValues];
 
 				// Positions must be unique among the points that pass the check, or Add throws.
 				maxAmpForPoints.Add(point.Position, FindMaxAmp(rawValue));
